@@ -154,10 +154,10 @@ public class Worker : ISerializable {
 	
 	
 	public static int FastSum (int n) {
-		// This starts at 1 for the divisor 1, and returns 1 for n=1. Divisors are added in pairs i
+		// This starts at 1 for the divisor 1, and returns 0 for n=1. Divisors are added in pairs i
 		// and n/i until the pair meets. For n=12: 2+6, then 3+4, then it stops at 4 because 3 < 4,
 		// giving 16. A square root is added only once.
-		int sum = 1;
+		int sum = (n > 1) ? 1 : 0;
 		int lim = (int) Math.Sqrt(n);
 
 		for (int i = 2; i <= lim + 1; i ++)
