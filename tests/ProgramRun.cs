@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
+using System.Threading;
 using Xunit;
 
 /// <summary>
@@ -44,17 +46,10 @@ public class ProgramRun : IDisposable
     }
 
     /// <summary>
-    /// Runs the program to its end and returns what it printed.
+    /// Runs the program to its end and returns what it printed. A program that waits for a key
+    /// gets Enter once it has printed linesBeforeKey lines, as a user at the console gives it.
     /// </summary>
-    public string Run(string name, string args)
-    {
-        Process p = Start(name, args);
-        string output = p.StandardOutput.ReadToEnd();
-        Assert.True(p.WaitForExit(60000), name + " did not end");
-        return output.Replace("\r", "");
-    }
-
-    public Process Start(string name, string args)
+    public string Run(string name, string args, int linesBeforeKey = -1)
     {
         ProcessStartInfo start = new ProcessStartInfo("mono",
             "\"" + Path.Combine(Root, "build", "programs", name + ".exe") + "\" " + args);
@@ -62,6 +57,33 @@ public class ProgramRun : IDisposable
         start.UseShellExecute = false;
         start.RedirectStandardOutput = true;
         start.RedirectStandardInput = true;
-        return Process.Start(start);
+        Process p = Process.Start(start);
+        StringBuilder output = new StringBuilder();
+        int lines = 0;
+        p.OutputDataReceived += (sender, e) =>
+        {
+            if (e.Data == null) return;
+            lock (output)
+            {
+                output.Append(e.Data.Replace("\r", "")).Append('\n');
+                lines++;
+                Monitor.PulseAll(output);
+            }
+        };
+        p.BeginOutputReadLine();
+        if (linesBeforeKey >= 0)
+        {
+            lock (output)
+                while (lines < linesBeforeKey && Monitor.Wait(output, 60000)) { }
+            p.StandardInput.WriteLine();
+        }
+        p.StandardInput.Close();
+        if (!p.WaitForExit(60000))
+        {
+            p.Kill();
+            Assert.Fail(name + " " + args + " did not end; it printed:\n" + output);
+        }
+        p.WaitForExit();
+        return output.ToString();
     }
 }

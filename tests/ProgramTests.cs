@@ -63,4 +63,126 @@ public class ProgramTests
             Assert.Contains("Usage: FibAdv.exe <number>", p.Run("FibAdv", ""));
         }
     }
+
+    [Fact]
+    public void ChannelListenerReceivesItsMessageBeforeTheKey()
+    {
+        using (ProgramRun p = new ProgramRun())
+            Assert.Equal("Object b Channel c received message : Hello !\n", p.Run("ChannelListener", "", 1));
+    }
+
+    [Fact]
+    public void MessageBridgePassesTheMessageThroughTheHandler()
+    {
+        using (ProgramRun p = new ProgramRun())
+            Assert.Equal("Async method received the message  'Hello from root !  and from B !' through the handler\n",
+                p.Run("MessageBridge", "", 1));
+    }
+
+    [Fact]
+    public void LineSumSumsEachLine()
+    {
+        using (ProgramRun p = new ProgramRun())
+        {
+            Assert.Equal("Line 0 summa = 6\nLine 1 summa = 10\nLine 2 summa = 14\nLine 3 summa = 18\n", p.Run("LineSum", "4"));
+            Assert.Contains("Usage: LineSum.exe <square matrix size>", p.Run("LineSum", ""));
+        }
+    }
+
+    [Fact]
+    public void MatrixMultiplierParallelMultipliesInParts()
+    {
+        using (ProgramRun p = new ProgramRun())
+        {
+            Assert.Matches("^Matrix size: 10, Number of parts: 3.\nElapsed time [0-9.E-]+ sec.\n$", p.Run("MatrixMultiplierParallel", "10 3"));
+            Assert.Contains("Usage: matrixmult.exe <size> <parts>", p.Run("MatrixMultiplierParallel", "4"));
+        }
+    }
+
+    [Fact]
+    public void PingPongAlternatesFourRounds()
+    {
+        using (ProgramRun p = new ProgramRun())
+            Assert.Equal(string.Concat(Enumerable.Repeat("ping...\npong...\n", 4)), p.Run("PingPong", "", 8));
+    }
+
+    [Fact]
+    public void ProducerConsumerPassesTenValues()
+    {
+        using (ProgramRun p = new ProgramRun())
+        {
+            string[] lines = p.Run("ProducerConsumer", "").Split('\n');
+            for (int i = 0; i < 10; i++)
+                Assert.Matches("^" + i + "  [0-9.E-]+$", lines[i]);
+            Assert.Equal("Finished!", lines[10]);
+        }
+    }
+
+    [Fact]
+    public void QueensAndKnightsCountsAndWritesTheBoards()
+    {
+        using (ProgramRun p = new ProgramRun())
+        {
+            string output = p.Run("Queens_and_Knights", "5 2");
+            Assert.Contains("2 queens and knights fit on a 5 X 5 board", output);
+            Assert.Contains("156 possible board positions are in QNboard5.out file", output);
+            int rows = p.Read("QNboard5.out").Split('\n').Count(l => System.Text.RegularExpressions.Regex.IsMatch(l, "^[.QN]{5}$"));
+            Assert.Equal(156 * 5, rows);
+            output = p.Run("Queens_and_Knights", "8 4");
+            Assert.Contains("5 queens and knights fit on a 8 X 8 board", output);
+            Assert.Contains("16 possible board positions are in QNboard8.out file", output);
+        }
+    }
+
+    [Fact]
+    public void QuicksortSortsTheFile()
+    {
+        using (ProgramRun p = new ProgramRun())
+        {
+            p.Write("in5.txt", "5", "3", "-1", "7", "3", "0");
+            Assert.Contains("N = 5", p.Run("Quicksort", "2 in5.txt"));
+            Assert.Equal("-1\n0\n3\n3\n7\n", p.Read("Sorted.out").Replace("\r", ""));
+            Assert.Contains("Usage: Quicksort.exe <Number of threads/cores> <Input file name>", p.Run("Quicksort", "2"));
+        }
+    }
+
+    [Fact]
+    public void RoomAssignmentPairsStudentsInHarmony()
+    {
+        using (ProgramRun p = new ProgramRun())
+        {
+            string zeros = new string('0', 50), nines = new string('9', 50);
+            p.Write("Students.in", "4", "Alice      " + zeros, "Bob        " + nines, "Carol      " + zeros, "Dave       " + nines);
+            string output = p.Run("RoomAssignment", "1 1");
+            Assert.Contains("N = 4\nThe initial Disharmony is 4.5\n", output);
+            Assert.Contains("Final Disharmony is 0\n", output);
+            string[] rooms = p.Read("Assignments.out").Replace("\r", "").Split(new[] { "\n\n" }, System.StringSplitOptions.RemoveEmptyEntries)
+                .Select(r => string.Join(" ", r.Split('\n').Select(n => n.Trim()).Where(n => n != "").OrderBy(n => n)))
+                .OrderBy(r => r).ToArray();
+            Assert.Equal(new[] { "Alice Carol", "Bob Dave" }, rooms);
+        }
+    }
+
+    [Fact]
+    public void SearchTreesCountsTheNodesVisited()
+    {
+        using (ProgramRun p = new ProgramRun())
+        {
+            p.Write("A.txt", "3", "ant 1", "bee 2", "cat 4");
+            p.Write("Aq.txt", "cat", "bee", "ant", "dog");
+            Assert.Contains("cat   1 nodes\nbee   2 nodes\nant   3 nodes\ndog   0 nodes\n", p.Run("SearchTrees", "A.txt Aq.txt 2"));
+            Assert.Contains("More parameteres needed ...", p.Run("SearchTrees", "A.txt"));
+        }
+    }
+
+    [Fact]
+    public void SudokuTellsUniqueMultipleAndNoSolution()
+    {
+        using (ProgramRun p = new ProgramRun())
+        {
+            p.Write("p1.txt", "*2*45*4*6**323***456**313*26*5*4531*", new string('*', 36), "12345******6************************");
+            Assert.Contains("Puzzle # 1:UNIQUE\nPuzzle # 2:MULTIPLY\nPuzzle # 3:NO\n", p.Run("Sudoku", "p1.txt 2"));
+            Assert.Contains("Usage: Sudoku.exe <file-name> [<number of cores/threads>]", p.Run("Sudoku", ""));
+        }
+    }
 }
