@@ -185,4 +185,19 @@ public class ProgramTests
             Assert.Contains("Usage: Sudoku.exe <file-name> [<number of cores/threads>]", p.Run("Sudoku", ""));
         }
     }
+
+    [Fact]
+    public void GameOfLifeTurnsABlinkerAcrossTheWorkersBoundary()
+    {
+        using (ProgramRun p = new ProgramRun())
+        {
+            p.Write("life.txt", "2500 10", "2501 10", "2502 10", "0 0", "1", "2500 9 2502 11");
+            string output = p.Run("GameOfLife", "life.txt 2");
+            Assert.Contains("3 cells created\nNumber of generations to simulate: 1\n", output);
+            Assert.Contains("GENERATION #1\n\n---\n***\n---\n", output);
+            p.Write("life.txt", "2500 10", "2501 10", "2502 10", "0 0", "2", "2500 9 2502 11");
+            Assert.Contains("GENERATION #2\n\n-*-\n-*-\n-*-\n", p.Run("GameOfLife", "life.txt 2"));
+            Assert.Contains("Usage: GameOfLife <file_name> [<procs/threads>]", p.Run("GameOfLife", ""));
+        }
+    }
 }

@@ -102,9 +102,82 @@ public class GameOfLife
 
     public channel sendStop;
     public handler getStop;
+
+    [NonSerialized] private ThreadQ mcsharpQueuegetStop;
+    const int mcsharp_mask_getStop = 1;
+    const int mcsharp_mask_sendStop = 2;
+    const int mcsharp_mask_getStopsendStop = 3;
+    [NonSerialized] private BitMask mcsharpBitMaskgetStopsendStop = new BitMask();
     
     public GameOfLife()
     {
+        mcsharp_initiate();
+    }
+
+    public void mcsharp_initiate()
+    {
+        int id;
+        lock (CommExec.Objects)
+        {
+            id = CommExec.Objects.Count + 1;
+            CommExec.Objects.Add(id, this);
+        }
+        sendStop = new channel(this, id, "mcsharpChannelsendStop");
+        mcsharpQueuegetStop = new ThreadQ();
+        getStop = new handler(this, id, "mcsharpHandlergetStop");
+    }
+
+    void scangetStopsendStop()
+    {
+        if (mcsharpBitMaskgetStopsendStop.match(mcsharp_mask_getStopsendStop))
+        {
+            mcsharpQueuegetStop.wakeup();
+        }
+    }
+
+    [OneWay]
+    public void mcsharpChannelsendStop()
+    {
+        lock (mcsharpQueuegetStop)
+        {
+            sendStop.Enqueue(new object[] {});
+            if (!mcsharpBitMaskgetStopsendStop.match(mcsharp_mask_sendStop))
+            {
+                mcsharpBitMaskgetStopsendStop.set(mcsharp_mask_sendStop);
+                scangetStopsendStop();
+            }
+        }
+    }
+
+    public void mcsharpHandlergetStop()
+    {
+        lock (mcsharpQueuegetStop)
+        {
+            bool waiting = mcsharpBitMaskgetStopsendStop.match(mcsharp_mask_getStop);
+            while (true)
+            {
+                if (waiting)
+                {
+                    mcsharpQueuegetStop.yield(mcsharpQueuegetStop);
+                    if (mcsharpQueuegetStop.empty)
+                    {
+                        mcsharpBitMaskgetStopsendStop.clear(mcsharp_mask_getStop);
+                    }
+                }
+                if (mcsharpBitMaskgetStopsendStop.match(mcsharp_mask_sendStop))
+                {
+                    sendStop.Dequeue();
+                    if (sendStop.Count == 0)
+                    {
+                        mcsharpBitMaskgetStopsendStop.clear(mcsharp_mask_sendStop);
+                    }
+                    scangetStopsendStop();
+                    return;
+                }
+                mcsharpBitMaskgetStopsendStop.set(mcsharp_mask_getStop);
+                waiting = true;
+            }
+        }
     }
 
 
