@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 /// <summary>
@@ -126,7 +127,7 @@ public class ProgramTests
             string output = p.Run("Queens_and_Knights", "5 2");
             Assert.Contains("2 queens and knights fit on a 5 X 5 board", output);
             Assert.Contains("156 possible board positions are in QNboard5.out file", output);
-            int rows = p.Read("QNboard5.out").Split('\n').Count(l => System.Text.RegularExpressions.Regex.IsMatch(l, "^[.QN]{5}$"));
+            int rows = p.Read("QNboard5.out").Split('\n').Count(l => Regex.IsMatch(l, "^[.QN]{5}$"));
             Assert.Equal(156 * 5, rows);
             output = p.Run("Queens_and_Knights", "8 4");
             Assert.Contains("5 queens and knights fit on a 8 X 8 board", output);
@@ -198,6 +199,42 @@ public class ProgramTests
             p.Write("life.txt", "2500 10", "2501 10", "2502 10", "0 0", "2", "2500 9 2502 11");
             Assert.Contains("GENERATION #2\n\n-*-\n-*-\n-*-\n", p.Run("GameOfLife", "life.txt 2"));
             Assert.Contains("Usage: GameOfLife <file_name> [<procs/threads>]", p.Run("GameOfLife", ""));
+        }
+    }
+
+    /// <summary>
+    /// Checks that the printed labeling of the edges is graceful: distinct vertex labels in 0..e
+    /// whose edge differences are exactly 1..e.
+    /// </summary>
+    static void AssertGraceful(string output, params string[] edges)
+    {
+        Assert.Contains("The given graph has the following graceful labeling:", output);
+        var labels = Regex.Matches(output, "^(\\w\\w) : (\\d+)$", RegexOptions.Multiline)
+            .Cast<Match>().ToDictionary(m => m.Groups[1].Value, m => int.Parse(m.Groups[2].Value));
+        Assert.Equal(labels.Count, labels.Values.Distinct().Count());
+        Assert.All(labels.Values, l => Assert.InRange(l, 0, edges.Length));
+        Assert.Equal(Enumerable.Range(1, edges.Length),
+            edges.Select(x => System.Math.Abs(labels[x.Substring(0, 2)] - labels[x.Substring(2, 2)])).OrderBy(d => d));
+    }
+
+    [Fact]
+    public void GracefulGraphLabelsGracefullyOrSaysThereIsNoLabeling()
+    {
+        using (ProgramRun p = new ProgramRun())
+        {
+            p.Write("g.txt", "aabb");
+            Assert.Contains("e=1\nn=2\nThe given graph has the following graceful labeling:\naa : 0\nbb : 1\n\naabb : 1\n", p.Run("GracefulGraph", "g.txt"));
+            // The first vertex tried for 0 fails in every child thread, so the search must restore
+            // its state before it tries the next.
+            p.Write("g.txt", "ccbb", "aabb", "ddcc");
+            AssertGraceful(p.Run("GracefulGraph", "g.txt"), "ccbb", "aabb", "ddcc");
+            p.Write("g.txt", "aabb", "aacc", "aadd");
+            AssertGraceful(p.Run("GracefulGraph", "g.txt"), "aabb", "aacc", "aadd");
+            p.Write("g.txt", "aabb", "ccdd");
+            Assert.Contains("e=2\nn=4\nThe given graph has no a graceful labeling ...", p.Run("GracefulGraph", "g.txt"));
+            p.Write("g.txt", "aabb", "bbcc", "ccdd", "ddee", "eeaa");
+            Assert.Contains("The given graph has no a graceful labeling due to parity condition ...", p.Run("GracefulGraph", "g.txt"));
+            Assert.Contains("Usage: GracefulGraph <file-name>", p.Run("GracefulGraph", ""));
         }
     }
 }

@@ -93,7 +93,9 @@ partial class GracefulGraph
             VL[index_v] = 0;
             // Starts at label e, the top edge label, with the 0-labeled vertex as the place to
             // begin.
-            graph.Search(e, index_v, VL, EL, elabels, G, V_matrix, n, e, graph.sendResult, graph.sendStop);
+            // The search runs on an object of its own, so that only its result and its stop
+            // reach the channels that Main reads; its children report to that object.
+            (new GracefulGraph()).Search(e, index_v, VL, EL, elabels, G, V_matrix, n, e, graph.sendResult, graph.sendStop);
             result = (int[]) graph.getResult.Get(new object[] { });
             if (result[0] == -1)
             {

@@ -414,8 +414,16 @@ public partial class GracefulGraph : ISerializable
 
                                 if (!exit) //no other choice for values on column index_ranks, move to next adj
                                 {
+                                    // Every child failed: restore the state, as below for
+                                    // local_Search, before the next adjacent vertex is tried.
+                                    for (index = 0; index < G[index_adj, 0]; index++)
+                                    {
+                                        current_elabels_1[currentEL_1[G[index_adj, index + 1]]] = -1;
+                                        currentEL_1[G[index_adj, index + 1]] = 0;
+                                    } //end_for_index //unassigned
+                                    currentVL_1[index_adj] = -1;
                                     j++;
-                                } //end_if  //restore the state
+                                } //end_if  //restored
                                 else
                                 {
                                     // A found labeling is copied over the local state so it is
