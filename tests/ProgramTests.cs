@@ -237,4 +237,83 @@ public class ProgramTests
             Assert.Contains("Usage: GracefulGraph <file-name>", p.Run("GracefulGraph", ""));
         }
     }
+
+    [Fact]
+    public void MergesortSortsOneElementRangesOnTheParallelPath()
+    {
+        using (ProgramRun p = new ProgramRun())
+        {
+            p.Write("bug3.txt", "3", "3", "1", "2");
+            Assert.Matches("^N = 3\nread_data: .* secs.\nsort_time : .* secs.\nwrite_data: .* secs.\nTotal time: .* secs.\n$", p.Run("Mergesort", "bug3.txt 4"));
+            Assert.Equal("1\n2\n3\n", p.Read("sorted.out"));
+            p.Write("in8.txt", "8", "42", "-7", "0", "13", "13", "100", "-50", "6");
+            p.Run("Mergesort", "in8.txt 4");
+            Assert.Equal("-50\n-7\n0\n6\n13\n13\n42\n100\n", p.Read("sorted.out"));
+        }
+    }
+
+    [Fact]
+    public void ShortestPathWritesLowestAndHighestDistances()
+    {
+        using (ProgramRun p = new ProgramRun())
+        {
+            p.Write("g3.txt", "3", "a b 1", "b c 2", "a c 5");
+            p.Run("ShortestPath", "g3.txt");
+            Assert.Equal("Lowest :\na b 1\nb c 2\na c 3\nHighest :\na c 3\nb c 2\na b 1\nThere are 0 node pairs that have no path.\n",
+                p.Read("path.out").Replace("\r", ""));
+            Assert.Contains("Usage: ShortestPath  <file-name> [<number-of-threads/cores>]", p.Run("ShortestPath", ""));
+        }
+    }
+
+    [Fact]
+    public void ShortestPathIgnoresAPairGivenTwice()
+    {
+        using (ProgramRun p = new ProgramRun())
+        {
+            p.Write("g5.txt", "5", "c e 4", "b e 4", "b d 5", "a e 3", "c d 1");
+            p.Run("ShortestPath", "g5.txt 2");
+            string once = p.Read("path.out");
+            Assert.Contains("b d 5", once);
+            p.Write("g5.txt", "5", "c e 4", "b e 4", "b d 5", "a e 3", "b d 5", "c d 1");
+            p.Run("ShortestPath", "g5.txt 2");
+            Assert.Equal(once, p.Read("path.out"));
+        }
+    }
+
+    [Fact]
+    public void SievetbbCountsThePrimesForAnyNumberOfThreads()
+    {
+        using (ProgramRun p = new ProgramRun())
+        {
+            Assert.StartsWith("#primes from [2..100) = 25 (", p.Run("Sievetbb", "100 2"));
+            Assert.StartsWith("#primes from [2..1000) = 168 (", p.Run("Sievetbb", "1000 4"));
+            // More threads than windows: only the last thread has windows.
+            Assert.StartsWith("#primes from [2..99) = 25 (", p.Run("Sievetbb", "99 10"));
+            Assert.StartsWith("#primes from [2..2) = 0 (", p.Run("Sievetbb", "2 1"));
+            Assert.Contains("Usage: Sievetbb n p [verb]", p.Run("Sievetbb", "100"));
+        }
+    }
+
+    [Fact]
+    public void SievetbbListsEachPrimeOnce()
+    {
+        using (ProgramRun p = new ProgramRun())
+        {
+            string[] lines = p.Run("Sievetbb", "1000 4 verb").Split('\n');
+            int[] expected = Enumerable.Range(3, 997).Where(n => Enumerable.Range(2, n - 2).All(d => n % d != 0)).ToArray();
+            Assert.Equal(expected, lines.Where(l => Regex.IsMatch(l, "^[0-9]+$")).Select(int.Parse).OrderBy(n => n));
+            Assert.Contains("#primes from [2..1000) = 168 (", lines.Last(l => l != ""));
+        }
+    }
+
+    [Fact]
+    public void SumBinTreeAddsEveryNode()
+    {
+        using (ProgramRun p = new ProgramRun())
+        {
+            Assert.Equal("Sum = 1\n", p.Run("SumBinTree", "1"));
+            Assert.Equal("Sum = 7\n", p.Run("SumBinTree", "3"));
+            Assert.Contains("Usage: SumBinTree.exe <depth of tree>", p.Run("SumBinTree", ""));
+        }
+    }
 }

@@ -39,9 +39,11 @@ public class MSort: System.Runtime.Serialization.ISerializable {
         // Note that myNumber doubles per level, so the split depth is about log2(P) levels; e.g. P
         // 4 gives 1, 2, 4.
         if (myNumber < P) {
-            // A single element needs no copy here because its level already matches where the
-            // parent reads it.
+            // A single element sits in row 0; as in local_sort, it is copied when the parent
+            // reads it from row 1.
             if (m + 1 == k) {
+                if (level == 1)
+                    x[1, m] = x[0, m];
                 c.Send (new object[0]);
             }
             else {

@@ -201,7 +201,7 @@ public class Parallel_ShortestPath : ISerializable
 		max = degrees[i];
 
 	// Each row holds at most max neighbours; degrees counts every input line, so a repeated pair
-	// inflates it and the search then also reads unfilled columns, which hold 0.
+	// inflates it, and each row's degree is then set to the neighbours actually stored.
 	edges = new int [num,max];
 	for (i=0; i < num; i++)
 	    {
@@ -212,6 +212,7 @@ public class Parallel_ShortestPath : ISerializable
 			    edges[i,item_num] = j;
 			    item_num++;
 			}
+		degrees[i] = item_num;
 	    }
 	
 	SP = new int[num,num];

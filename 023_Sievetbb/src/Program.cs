@@ -100,10 +100,10 @@ namespace Sieve_tbb
             Program notifier = new Program();
             // totalCountPrimes is static and only ever grows, so each call adds to what earlier
             // calls counted.
-            totalCountPrimes++; //accounting for 2 - the only prime in [2,3)
             if (n>=3)
             {
-                Sieve par_s = new Sieve(n);
+                totalCountPrimes++; //accounting for 2 - the only prime in [2,3)
+                Sieve par_s = new Sieve(n, PrintPrimes);
                 int windowSize = par_s.multiples.m;
                 // n_factor holds the odd primes below M found while building the base sieve.
                 totalCountPrimes += par_s.multiples.n_factor; //accounting for primes in [3..M)
@@ -123,7 +123,8 @@ namespace Sieve_tbb
                     
                     // Each worker gets span whole windows. For example, n=100, p=2 gives
                     // windowSize=10, Q=10 and span=5: worker 0 covers [10,50) and worker 1 covers
-                    // [50,100).
+                    // [50,100). With p above Q, span is 0: only the last worker has windows, and
+                    // they start at windowSize too.
                     int span = Q / p;
                     k = span * windowSize;
                     if (i==0)
@@ -134,7 +135,7 @@ namespace Sieve_tbb
                         k -= windowSize;
                     }
                     else
-                        start = i * span * windowSize;
+                        start = Math.Max(i * span, 1) * windowSize;
                     
                     if (i==p-1)
                     {
@@ -194,7 +195,7 @@ namespace Sieve_tbb
                     MCSharp.CommExec.Objects.Add(id, this);
                 }
             }
-            public Multiples (int n)
+            public Multiples (int n, bool printFactors)
             {
                 mcsharp_initiate();
                 // M is the square root of n rounded up to even. For example, n=100 gives m=10, so
@@ -214,7 +215,7 @@ namespace Sieve_tbb
                 {
                     if (!my_is_composite[i / 2])
                     {
-                        if (PrintPrimes)
+                        if (printFactors)
                             Console.WriteLine(i);
                         // my_striker keeps where striking stopped for each factor, so the next
                         // window resumes from that point.
@@ -285,13 +286,8 @@ namespace Sieve_tbb
                 int PrimesCount = 0;
                 for (int i = start; i < fin; i += window_size)
                 {
-                    // PrintPrimes is switched off while the per-window Sieve is built, so its
-                    // constructor does not print the base primes again. PrintPrimes is a static
-                    // field shared by all worker threads.
-                    bool flagPrint = PrintPrimes;
-                    PrintPrimes = false;
-                    Sieve private_s = new Sieve(n);
-                    PrintPrimes = flagPrint;
+                    // The per-window Sieve does not print the base primes again.
+                    Sieve private_s = new Sieve(n, false);
                     // Only starts that are a multiple of M are sieved here.
                     if (i % private_s.multiples.m == 0 )
                         PrimesCount += private_s.calc(i, window_size, n);
@@ -320,10 +316,10 @@ namespace Sieve_tbb
                     MCSharp.CommExec.Objects.Add(id, this);
                 }
             }
-            public Sieve (int n)
+            public Sieve (int n, bool printFactors)
             {
                 mcsharp_initiate();
-                multiples = new Multiples (n);
+                multiples = new Multiples (n, printFactors);
             }
             private int calc (int start, int window_size, int n)
             {

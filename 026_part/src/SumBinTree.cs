@@ -161,9 +161,9 @@ public class SumBinTree : ISerializable {
       SumBinTree subtree2 = new
       SumBinTree();
       subtree2.Sum(btree.right, c2);
-      // Blocks until both children have sent; depth 3 gives 1 + 3 + 3 = 7 only because this node's
-      // value is never added, every node being 1.
-      c.Send((int)Get2.Get(new object[0]));
+      // Blocks until both children have sent, then adds this node's own value; depth 3 gives
+      // 1 + 3 + 3 = 7, every node being 1.
+      c.Send(btree.value + (int)Get2.Get(new object[0]));
     }
   }
 
