@@ -316,4 +316,32 @@ public class ProgramTests
             Assert.Contains("Usage: SumBinTree.exe <depth of tree>", p.Run("SumBinTree", ""));
         }
     }
+
+    [Fact]
+    public void MatrixMultSplitsTheProductAmongDevices()
+    {
+        using (ProgramRun p = new ProgramRun())
+        {
+            Assert.Matches("^HA=32 WA=32 HB=32 WB=32\nD = 2\nElapsed time = .* secs.\nC \\[ 0, 0 \\] = 0.64\n$", p.Run("MatrixMult", "32 32 32 2"));
+            string c = Regex.Match(p.Run("MatrixMult", "16 48 32 1"), "C \\[ 0, 0 \\] = (.*)").Groups[1].Value;
+            Assert.Equal(0.96, double.Parse(c, System.Globalization.CultureInfo.InvariantCulture), 9);
+        }
+    }
+
+    [Fact]
+    public void GpuSimpleMatrixMultSumsTheProductsOfARow()
+    {
+        using (ProgramRun p = new ProgramRun())
+        {
+            Assert.Equal("C[0,0] = 0.9599997\n", p.Run("gpuSimpleMatrixMult", "32 48 32"));
+            Assert.Equal("C[0,0] = 0.32\n", p.Run("gpuSimpleMatrixMult", "16 16 16"));
+        }
+    }
+
+    [Fact]
+    public void VectorAdditionAddsElementwise()
+    {
+        using (ProgramRun p = new ProgramRun())
+            Assert.Equal("N = 5\n1\n3\n5\n7\n9\n", p.Run("VectorAddition", "5"));
+    }
 }

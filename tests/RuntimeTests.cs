@@ -36,7 +36,9 @@ public class RuntimeTests
         for (int i = 0; i < 3; i++)
         {
             callers[i] = Call(cf.Get, result, i);
-            Assert.False(callers[i].Join(200));
+            // Each caller waits in the handler before the next one comes.
+            while (callers[i].ThreadState != ThreadState.WaitSleepJoin)
+                Thread.Sleep(10);
         }
         for (long v = 1; v <= 3; v++)
             cf.c.Send(v);
