@@ -60,30 +60,40 @@ public class ProgramRun : IDisposable
         Process p = Process.Start(start);
         StringBuilder output = new StringBuilder();
         int lines = 0;
-        p.OutputDataReceived += (sender, e) =>
+        Thread reader = new Thread(() =>
         {
-            if (e.Data == null) return;
-            lock (output)
-            {
-                output.Append(e.Data.Replace("\r", "")).Append('\n');
-                lines++;
-                Monitor.PulseAll(output);
-            }
-        };
-        p.BeginOutputReadLine();
+            for (string line; (line = p.StandardOutput.ReadLine()) != null; )
+                lock (output)
+                {
+                    output.Append(line.Replace("\r", "")).Append('\n');
+                    lines++;
+                    Monitor.PulseAll(output);
+                }
+        });
+        reader.Start();
         if (linesBeforeKey >= 0)
         {
             lock (output)
                 while (lines < linesBeforeKey && Monitor.Wait(output, 60000)) { }
-            p.StandardInput.WriteLine();
+            // Mono's Console.ReadKey does not wait when input is redirected, so the program may
+            // have ended already.
+            try
+            {
+                p.StandardInput.WriteLine();
+                p.StandardInput.Close();
+            }
+            catch (IOException)
+            {
+            }
         }
-        p.StandardInput.Close();
+        else
+            p.StandardInput.Close();
         if (!p.WaitForExit(60000))
         {
             p.Kill();
             Assert.Fail(name + " " + args + " did not end; it printed:\n" + output);
         }
-        p.WaitForExit();
+        reader.Join();
         return output.ToString();
     }
 }

@@ -344,4 +344,17 @@ public class ProgramTests
         using (ProgramRun p = new ProgramRun())
             Assert.Equal("N = 5\n1\n3\n5\n7\n9\n", p.Run("VectorAddition", "5"));
     }
+
+    [Fact]
+    public void PerfectNumbersPrintsTheEvenPerfectNumbersInOrder()
+    {
+        using (ProgramRun p = new ProgramRun())
+        {
+            string[] expected = { "6", "28", "496", "8128", "33550336", "8589869056", "137438691328",
+                "2305843008139952128", "2658455991569831744654692615953842176",
+                "191561942608236107294793378084303638130997321548169216" };
+            Assert.Equal(string.Concat(expected.Select(n => n + "\n\n")), p.Run("PerfectNumbers", "10 2"));
+            Assert.Contains("Usage: PerfectNumbers.exe <Number of the perfect numbers> <Number of threads/cores>", p.Run("PerfectNumbers", "5"));
+        }
+    }
 }
