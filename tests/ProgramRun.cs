@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
@@ -46,17 +47,39 @@ public class ProgramRun : IDisposable
     }
 
     /// <summary>
+    /// Environment variables set for the runs; a null value removes one.
+    /// </summary>
+    public readonly Dictionary<string, string> Environment = new Dictionary<string, string>();
+
+    /// <summary>
+    /// The exit code of the last run.
+    /// </summary>
+    public int ExitCode;
+
+    /// <summary>
     /// Runs the program to its end and returns what it printed. A program that waits for a key
     /// gets Enter once it has printed linesBeforeKey lines, as a user at the console gives it.
     /// </summary>
     public string Run(string name, string args, int linesBeforeKey = -1)
     {
-        ProcessStartInfo start = new ProcessStartInfo("mono",
-            "\"" + Path.Combine(Root, "build", "programs", name + ".exe") + "\" " + args);
+        return Exec(Path.Combine(Root, "build", "programs", name + ".exe"), args, linesBeforeKey);
+    }
+
+    /// <summary>
+    /// Runs mono exe args in the working folder, as Run does.
+    /// </summary>
+    public string Exec(string exe, string args, int linesBeforeKey = -1)
+    {
+        ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + exe + "\" " + args);
         start.WorkingDirectory = Dir;
         start.UseShellExecute = false;
         start.RedirectStandardOutput = true;
         start.RedirectStandardInput = true;
+        foreach (KeyValuePair<string, string> v in Environment)
+            if (v.Value == null)
+                start.EnvironmentVariables.Remove(v.Key);
+            else
+                start.EnvironmentVariables[v.Key] = v.Value;
         Process p = Process.Start(start);
         StringBuilder output = new StringBuilder();
         int lines = 0;
@@ -91,9 +114,10 @@ public class ProgramRun : IDisposable
         if (!p.WaitForExit(60000))
         {
             p.Kill();
-            Assert.Fail(name + " " + args + " did not end; it printed:\n" + output);
+            Assert.Fail(exe + " " + args + " did not end; it printed:\n" + output);
         }
         reader.Join();
+        ExitCode = p.ExitCode;
         return output.ToString();
     }
 }
