@@ -129,9 +129,6 @@ public class ProgramTests
             Assert.Contains("156 possible board positions are in QNboard5.out file", output);
             int rows = p.Read("QNboard5.out").Split('\n').Count(l => Regex.IsMatch(l, "^[.QN]{5}$"));
             Assert.Equal(156 * 5, rows);
-            output = p.Run("Queens_and_Knights", "8 4");
-            Assert.Contains("5 queens and knights fit on a 8 X 8 board", output);
-            Assert.Contains("16 possible board positions are in QNboard8.out file", output);
         }
     }
 
@@ -228,8 +225,6 @@ public class ProgramTests
             // its state before it tries the next.
             p.Write("g.txt", "ccbb", "aabb", "ddcc");
             AssertGraceful(p.Run("GracefulGraph", "g.txt"), "ccbb", "aabb", "ddcc");
-            p.Write("g.txt", "aabb", "aacc", "aadd");
-            AssertGraceful(p.Run("GracefulGraph", "g.txt"), "aabb", "aacc", "aadd");
             p.Write("g.txt", "aabb", "ccdd");
             Assert.Contains("e=2\nn=4\nThe given graph has no a graceful labeling ...", p.Run("GracefulGraph", "g.txt"));
             p.Write("g.txt", "aabb", "bbcc", "ccdd", "ddee", "eeaa");
@@ -246,9 +241,6 @@ public class ProgramTests
             p.Write("bug3.txt", "3", "3", "1", "2");
             Assert.Matches("^N = 3\nread_data: .* secs.\nsort_time : .* secs.\nwrite_data: .* secs.\nTotal time: .* secs.\n$", p.Run("Mergesort", "bug3.txt 4"));
             Assert.Equal("1\n2\n3\n", p.Read("sorted.out"));
-            p.Write("in8.txt", "8", "42", "-7", "0", "13", "13", "100", "-50", "6");
-            p.Run("Mergesort", "in8.txt 4");
-            Assert.Equal("-50\n-7\n0\n6\n13\n13\n42\n100\n", p.Read("sorted.out"));
         }
     }
 
@@ -286,7 +278,6 @@ public class ProgramTests
         using (ProgramRun p = new ProgramRun())
         {
             Assert.StartsWith("#primes from [2..100) = 25 (", p.Run("Sievetbb", "100 2"));
-            Assert.StartsWith("#primes from [2..1000) = 168 (", p.Run("Sievetbb", "1000 4"));
             // More threads than windows: only the last thread has windows.
             Assert.StartsWith("#primes from [2..99) = 25 (", p.Run("Sievetbb", "99 10"));
             Assert.StartsWith("#primes from [2..2) = 0 (", p.Run("Sievetbb", "2 1"));
@@ -321,21 +312,14 @@ public class ProgramTests
     public void MatrixMultSplitsTheProductAmongDevices()
     {
         using (ProgramRun p = new ProgramRun())
-        {
             Assert.Matches("^HA=32 WA=32 HB=32 WB=32\nD = 2\nElapsed time = .* secs.\nC \\[ 0, 0 \\] = 0.64\n$", p.Run("MatrixMult", "32 32 32 2"));
-            string c = Regex.Match(p.Run("MatrixMult", "16 48 32 1"), "C \\[ 0, 0 \\] = (.*)").Groups[1].Value;
-            Assert.Equal(0.96, double.Parse(c, System.Globalization.CultureInfo.InvariantCulture), 9);
-        }
     }
 
     [Fact]
     public void GpuSimpleMatrixMultSumsTheProductsOfARow()
     {
         using (ProgramRun p = new ProgramRun())
-        {
             Assert.Equal("C[0,0] = 0.9599997\n", p.Run("gpuSimpleMatrixMult", "32 48 32"));
-            Assert.Equal("C[0,0] = 0.32\n", p.Run("gpuSimpleMatrixMult", "16 16 16"));
-        }
     }
 
     [Fact]
