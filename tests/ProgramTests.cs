@@ -16,6 +16,8 @@ public class ProgramTests
             Assert.Contains("Given interval: [ 0, 1 ),  number of procs/cores = 4", output);
             Assert.Contains("The root is 0.674527953", output);
             Assert.Contains("The root isn't found in given interval ...", p.Run("FindingRoots", "0 0.5 2"));
+            // Past about 2.03, F is NaN: those parts find nothing, and the program does not crash.
+            Assert.Contains("The root is 0.674527953", p.Run("FindingRoots", "0 3 4"));
         }
     }
 
@@ -234,13 +236,16 @@ public class ProgramTests
     }
 
     [Fact]
-    public void MergesortSortsOneElementRangesOnTheParallelPath()
+    public void MergesortSortsOneElementAndEmptyRanges()
     {
         using (ProgramRun p = new ProgramRun())
         {
             p.Write("bug3.txt", "3", "3", "1", "2");
             Assert.Matches("^N = 3\nread_data: .* secs.\nsort_time : .* secs.\nwrite_data: .* secs.\nTotal time: .* secs.\n$", p.Run("Mergesort", "bug3.txt 4"));
             Assert.Equal("1\n2\n3\n", p.Read("sorted.out"));
+            p.Write("empty.txt", "0");
+            Assert.Contains("N = 0\n", p.Run("Mergesort", "empty.txt 2"));
+            Assert.Equal("", p.Read("sorted.out"));
         }
     }
 

@@ -110,13 +110,13 @@ public class FindingRoots : ISerializable {
 		double fx;
 
 		while(Math.Abs(b-a) > DELTA_X) {
-			// Midpoint of the current bracket; for a=0, b=1 this gives x=0.5.
-			x =  a + Math.Abs(b-a) / 2;
+			// Midpoint of the current bracket, whichever end is larger; for a=0, b=1 this gives x=0.5.
+			x =  a + (b-a) / 2;
 			fx = F(x);
 
 			// Keeps the half whose ends differ in sign; an exact zero at fx counts as a sign of
-			// its own and moves b.
-			if(Math.Sign(fx) == Math.Sign(fa)) {
+			// its own and moves b. An end where F is NaN (no sign) is the end that moves.
+			if(double.IsNaN(fa) || (!double.IsNaN(fx) && Math.Sign(fx) == Math.Sign(fa))) {
 				a = x;
 				fa = fx;
 			} else {
@@ -128,8 +128,8 @@ public class FindingRoots : ISerializable {
 		Result r= new Result();
 
 		// A sign change between the final ends means a root lies within DELTA_X of a; equal signs,
-		// including a part with no change at the start, report not found.
-		if(Math.Sign(fa) != Math.Sign(fb)) { /* The root is found */
+		// including a part with no change at the start, and an end where F is NaN, report not found.
+		if(!double.IsNaN(fa) && !double.IsNaN(fb) && Math.Sign(fa) != Math.Sign(fb)) { /* The root is found */
 			r.isFound = true;
 			r.Root =a;
 		} else {  /* The root is not found */
@@ -170,8 +170,8 @@ public class FindingRoots : ISerializable {
 		double term = 1;
 		int k;
 
-		// Sums sin(x^k) for k=1..1000, minus 2; |x|>1 makes x^k overflow to infinity, so Sin
-		// returns NaN.
+		// Sums sin(x^k) for k=1..1000, minus 2; |x| above about 2.03 makes x^k overflow to
+		// infinity, so Sin returns NaN.
 		for (k = 1; k <= 1000; k++) {
 			term *= x;
 			s += Math.Sin(term);

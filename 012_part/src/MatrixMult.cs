@@ -75,9 +75,9 @@ public class MatrixMult : ISerializable
 	{
 		int numVGPUs = 1;
 
-		if (args.Length > 0)
+		if (args.Length > 3)
 		{
-			// When any argument is given, all four are read: HA, WA, WB and the device count.
+			// When all four arguments are given, they are read: HA, WA, WB and the device count.
 			HA = System.Convert.ToInt32(args[0]);
 			WA = System.Convert.ToInt32(args[1]);
 			HB = WA;

@@ -157,6 +157,9 @@ public class MSort: System.Runtime.Serialization.ISerializable {
     /// </summary>
     public void local_sort(int level,int m,int k,int[,] x) {
         int new_level = 1 - level;
+        // An empty range (a count of 0) has nothing to sort.
+        if (m == k)
+            return;
         // A single element already sits in row 0; it is copied only when the caller expects it in
         // row 1.
         if (m + 1 == k) {

@@ -39,7 +39,7 @@ public class PerfectNumbers : System.Runtime.Serialization.ISerializable
     		Monitor.Exit(MCSharp.CommExec.Objects);
     	}
 
-	// size of the result table, indexed by the exponent
+	// size of the result table, indexed by the exponent; exponents from M on are not tested
 	public static int    M         	= 5000; 
 	
 	// checking if the program should stop or not 
@@ -123,7 +123,7 @@ public class PerfectNumbers : System.Runtime.Serialization.ISerializable
 		int FoundPerfectNumbers = 1; 
 		// print the results in order of the exponent
 		int j = 2;
-		while(FoundPerfectNumbers < N){
+		while(FoundPerfectNumbers < N && j + 1 < M){
 			// Slots must be filled in exponent order, so this waits on the next exponent even if
 			// later threads are done.
 			while(perf_numbers[j+1] == 0){
@@ -159,7 +159,7 @@ private void mcsharpWorkerBody(int ownNumber, int P, IntX[] perf_numbers)
 		// Mp = 2^exp - 1, so Mp_p * Mp is the even perfect number when Mp is prime, e.g. 16*31 =
 		// 496.
 		Mp = Mp_p*2 - 1;
-		while(contin)
+		while(contin && exp < M)
 		{
 			i = 0;
 			t = new IntX(4);

@@ -577,7 +577,8 @@ public class Queens_and_Knights : ISerializable
         if (i < N2 && v[N1 - i] > v[i])
             return false;
 
-        // Each rotation and its row reversal are tested in turn; any smaller image rejects v.
+        // Each rotation and its row reversal are tested in turn over all N rows (the reversal of a
+        // rotation is no mirror of v, so half would not do); any smaller image rejects v.
         rotation90(v, nv1, N);
         for (i = 0; i < N && v[i] == nv1[i]; i++) ;
         if (i != N && nv1[i] > v[i])
@@ -585,8 +586,8 @@ public class Queens_and_Knights : ISerializable
             return false;
         }
 
-        for (i = 0; i < N2 && v[i] == nv1[N1 - i]; i++) ;
-        if (i < N2 && nv1[N1 - i] > v[i])
+        for (i = 0; i < N && v[i] == nv1[N1 - i]; i++) ;
+        if (i < N && nv1[N1 - i] > v[i])
         {
             return false;
         }
@@ -598,8 +599,8 @@ public class Queens_and_Knights : ISerializable
             return false;
         }
 
-        for (i = 0; i < N2 && v[i] == nv2[N1 - i]; i++) ;
-        if (i < N2 && nv2[N1 - i] > v[i])
+        for (i = 0; i < N && v[i] == nv2[N1 - i]; i++) ;
+        if (i < N && nv2[N1 - i] > v[i])
         {
             return false;
         }
@@ -610,8 +611,8 @@ public class Queens_and_Knights : ISerializable
         {
             return false;
         }
-        for (i = 0; i < N2 && v[i] == nv3[N1 - i]; i++) ;
-        if (i < N2 && nv3[N1 - i] > v[i])
+        for (i = 0; i < N && v[i] == nv3[N1 - i]; i++) ;
+        if (i < N && nv3[N1 - i] > v[i])
         {
             return false;
         }
