@@ -39,8 +39,8 @@ public class FindingRoots : ISerializable {
 	
 
 		private void scangetResultsendResult(){
-			// Mask 3 needs both a waiting caller and a pending message before one waiter is woken.
-			if (mcsharpBitMaskgetResultsendResult.match(3)) {
+			// Both bits are needed, a waiting caller and a pending message, before one waiter is woken.
+			if (mcsharpBitMaskgetResultsendResult.match(mcsharp_mask_getResultsendResult)) {
 				mcsharpQueuegetResult.wakeup();
 			}
 		}
@@ -52,8 +52,8 @@ public class FindingRoots : ISerializable {
 				sendResult.Enqueue( new object[] { r } );
 				// Only the first message into an empty channel sets bit 2 and wakes a waiter;
 				// later ones just queue.
-				if (!mcsharpBitMaskgetResultsendResult.match(2)) {
-					mcsharpBitMaskgetResultsendResult.set(2);
+				if (!mcsharpBitMaskgetResultsendResult.match(mcsharp_mask_sendResult)) {
+					mcsharpBitMaskgetResultsendResult.set(mcsharp_mask_sendResult);
 					scangetResultsendResult();
 				}
 			}
@@ -64,20 +64,20 @@ public class FindingRoots : ISerializable {
 			lock (mcsharpQueuegetResult) {
 				// Bit 1 marks a caller of getResult already parked in the queue; bit 2 marks that
 				// sendResult holds at least one message.
-				bool waiting = mcsharpBitMaskgetResultsendResult.match(1);
+				bool waiting = mcsharpBitMaskgetResultsendResult.match(mcsharp_mask_getResult);
 				while (true) {
 					if (waiting) {
 						// Wait in turn behind earlier callers, then drop bit 1 once no caller is
 						// left queued.
 						mcsharpQueuegetResult.yield( mcsharpQueuegetResult );
 						if (mcsharpQueuegetResult.empty) {
-							mcsharpBitMaskgetResultsendResult.clear(1);
+							mcsharpBitMaskgetResultsendResult.clear(mcsharp_mask_getResult);
 						}
 					}
-					if ( mcsharpBitMaskgetResultsendResult.match(2) ) {
+					if ( mcsharpBitMaskgetResultsendResult.match(mcsharp_mask_sendResult) ) {
 						break;
 					}
-					mcsharpBitMaskgetResultsendResult.set(1);
+					mcsharpBitMaskgetResultsendResult.set(mcsharp_mask_getResult);
 					waiting = true;
 				}
 				object[] parms =  (object[]) sendResult.Dequeue();
@@ -85,7 +85,7 @@ public class FindingRoots : ISerializable {
 				// Bit 2 is cleared only when the last message is taken, so the next caller blocks
 				// until another send arrives.
 				if (sendResult.Count==0) {
-					mcsharpBitMaskgetResultsendResult.clear(2);
+					mcsharpBitMaskgetResultsendResult.clear(mcsharp_mask_sendResult);
 				}
 				scangetResultsendResult();
 				return r;

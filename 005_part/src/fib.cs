@@ -66,8 +66,8 @@ public class Fib : ISerializable {
 
   private void scanGet2c1c2()
   {
-    // 7 is all three masks combined: a waiting Get2 caller plus data on both c1 and c2.
-    if (mcsharpBitMaskGet2c1c2.match(7))
+    // All three masks combined: a waiting Get2 caller plus data on both c1 and c2.
+    if (mcsharpBitMaskGet2c1c2.match(mcsharp_mask_Get2c1c2))
       {
         mcsharpQueueGet2.wakeup();
       }

@@ -101,9 +101,9 @@ public partial class GracefulGraph : ISerializable
         lock (mcsharpLocker)
         {
             this.sendResult.Enqueue(new object[]{VL});
-            if (!this.mcsharpBitMaskgetResultsendResult.match(2))
+            if (!this.mcsharpBitMaskgetResultsendResult.match(mcsharp_mask_sendResult))
             {
-                this.mcsharpBitMaskgetResultsendResult.set(2);
+                this.mcsharpBitMaskgetResultsendResult.set(mcsharp_mask_sendResult);
                 this.scangetResultsendResult();
             }
         }
@@ -119,28 +119,28 @@ public partial class GracefulGraph : ISerializable
         Monitor.Enter(this.mcsharpQueuegetResult);
         // When other callers already wait, yield first so they are served in order before this
         // caller.
-        if (this.mcsharpBitMaskgetResultsendResult.match(1))
+        if (this.mcsharpBitMaskgetResultsendResult.match(mcsharp_mask_getResult))
         {
             this.mcsharpQueuegetResult.yield(this.mcsharpQueuegetResult);
             if (this.mcsharpQueuegetResult.empty)
             {
-                this.mcsharpBitMaskgetResultsendResult.clear(1);
+                this.mcsharpBitMaskgetResultsendResult.clear(mcsharp_mask_getResult);
             }
         }
-        while (!this.mcsharpBitMaskgetResultsendResult.match(2))
+        while (!this.mcsharpBitMaskgetResultsendResult.match(mcsharp_mask_sendResult))
         {
-            this.mcsharpBitMaskgetResultsendResult.set(1);
+            this.mcsharpBitMaskgetResultsendResult.set(mcsharp_mask_getResult);
             this.mcsharpQueuegetResult.yield(this.mcsharpQueuegetResult);
             if (this.mcsharpQueuegetResult.empty)
             {
-                this.mcsharpBitMaskgetResultsendResult.clear(1);
+                this.mcsharpBitMaskgetResultsendResult.clear(mcsharp_mask_getResult);
             }
         }
         object[] mcsharpReply = (object[]) this.sendResult.Dequeue();
         int[] VL = (int[])mcsharpReply[0];
         if (sendResult.Count == 0)
         {
-            this.mcsharpBitMaskgetResultsendResult.clear(2);
+            this.mcsharpBitMaskgetResultsendResult.clear(mcsharp_mask_sendResult);
         }
         this.scangetResultsendResult();
         Monitor.Exit(this.mcsharpQueuegetResult);
@@ -150,7 +150,7 @@ public partial class GracefulGraph : ISerializable
 
     private void scangetResultsendResult()
     {
-        if (this.mcsharpBitMaskgetResultsendResult.match(3))
+        if (this.mcsharpBitMaskgetResultsendResult.match(mcsharp_mask_getResultsendResult))
         {
             this.mcsharpQueuegetResult.wakeup();
         }
@@ -164,9 +164,9 @@ public partial class GracefulGraph : ISerializable
         lock (mcsharpLocker)
         {
             this.sendStop.Enqueue(new object[] { });
-            if (!this.mcsharpBitMaskgetStopsendStop.match(2))
+            if (!this.mcsharpBitMaskgetStopsendStop.match(mcsharp_mask_sendStop))
             {
-                this.mcsharpBitMaskgetStopsendStop.set(2);
+                this.mcsharpBitMaskgetStopsendStop.set(mcsharp_mask_sendStop);
                 this.scangetStopsendStop();
             }
         }
@@ -179,27 +179,27 @@ public partial class GracefulGraph : ISerializable
     public void mcsharpHandlergetStop()
     {
         Monitor.Enter(this.mcsharpQueuegetStop);
-        if (this.mcsharpBitMaskgetStopsendStop.match(1))
+        if (this.mcsharpBitMaskgetStopsendStop.match(mcsharp_mask_getStop))
         {
             this.mcsharpQueuegetStop.yield(this.mcsharpQueuegetStop);
             if (this.mcsharpQueuegetStop.empty)
             {
-                this.mcsharpBitMaskgetStopsendStop.clear(1);
+                this.mcsharpBitMaskgetStopsendStop.clear(mcsharp_mask_getStop);
             }
         }
-        while (!this.mcsharpBitMaskgetStopsendStop.match(2))
+        while (!this.mcsharpBitMaskgetStopsendStop.match(mcsharp_mask_sendStop))
         {
-            this.mcsharpBitMaskgetStopsendStop.set(1);
+            this.mcsharpBitMaskgetStopsendStop.set(mcsharp_mask_getStop);
             this.mcsharpQueuegetStop.yield(this.mcsharpQueuegetStop);
             if (this.mcsharpQueuegetStop.empty)
             {
-                this.mcsharpBitMaskgetStopsendStop.clear(1);
+                this.mcsharpBitMaskgetStopsendStop.clear(mcsharp_mask_getStop);
             }
         }
         this.sendStop.Dequeue();
         if (sendStop.Count == 0)
         {
-            this.mcsharpBitMaskgetStopsendStop.clear(2);
+            this.mcsharpBitMaskgetStopsendStop.clear(mcsharp_mask_sendStop);
         }
         this.scangetStopsendStop();
         Monitor.Exit(this.mcsharpQueuegetStop);
@@ -208,7 +208,7 @@ public partial class GracefulGraph : ISerializable
 
     private void scangetStopsendStop()
     {
-        if (this.mcsharpBitMaskgetStopsendStop.match(3))
+        if (this.mcsharpBitMaskgetStopsendStop.match(mcsharp_mask_getStopsendStop))
         {
             this.mcsharpQueuegetStop.wakeup();
         }

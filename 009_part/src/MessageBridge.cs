@@ -38,7 +38,7 @@ public class MessageBridge : System.Runtime.Serialization.ISerializable {
 
   void scanhc () {
     // Wake a queued caller only when waiters (bit 1) and messages (bit 2) both exist.
-    if (mcsharpBitMaskhc.match(3)) { mcsharpQueueh.wakeup(); }
+    if (mcsharpBitMaskhc.match(mcsharp_mask_hc)) { mcsharpQueueh.wakeup(); }
   }
 
   [OneWay]
@@ -51,8 +51,8 @@ public class MessageBridge : System.Runtime.Serialization.ISerializable {
           s,
         });
       // Only a message into an empty queue sets bit 2 and scans.
-      if (! mcsharpBitMaskhc.match(2)) {
-        mcsharpBitMaskhc.set(2);
+      if (! mcsharpBitMaskhc.match(mcsharp_mask_c)) {
+        mcsharpBitMaskhc.set(mcsharp_mask_c);
         scanhc();
       }
     } // unlock
@@ -62,22 +62,22 @@ public class MessageBridge : System.Runtime.Serialization.ISerializable {
   {
     Monitor.Enter(mcsharpQueueh); // lock
     // A caller waits at once only if bit 1 shows others already queued, keeping arrival order.
-    bool mcsharpWait = mcsharpBitMaskhc.match(1);
+    bool mcsharpWait = mcsharpBitMaskhc.match(mcsharp_mask_h);
     while (true) {
       if (mcsharpWait) {
         mcsharpQueueh.yield(mcsharpQueueh);
         if (mcsharpQueueh.empty) {
           // No waiters remain, so bit 1 is dropped.
-          mcsharpBitMaskhc.clear(1);
+          mcsharpBitMaskhc.clear(mcsharp_mask_h);
         }
       }
-      if (mcsharpBitMaskhc.match(2)) { break; }
-      mcsharpBitMaskhc.set(1);
+      if (mcsharpBitMaskhc.match(mcsharp_mask_c)) { break; }
+      mcsharpBitMaskhc.set(mcsharp_mask_h);
       mcsharpWait = true;
     }
     var mcsharpResult = (string)((object[]) Messages.Dequeue())[0];
     // Bit 2 stays set while messages remain, so later callers take them without waiting.
-    if (Messages.Count == 0) { mcsharpBitMaskhc.clear(2); }
+    if (Messages.Count == 0) { mcsharpBitMaskhc.clear(mcsharp_mask_c); }
     scanhc();
     Monitor.Exit(mcsharpQueueh); // unlock
     return mcsharpResult + " and from B !";  // end of mcsharpHandlerh

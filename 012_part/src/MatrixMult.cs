@@ -21,7 +21,7 @@ public class MatrixMult : ISerializable
 	/// </summary>
 	private const int mcsharp_mask_getStop = 1;
 	private const int mcsharp_mask_sendStop = 2;
-	private const int mcsharp_mask_getStopsendStop = 1 | 2;
+	private const int mcsharp_mask_getStopsendStop = mcsharp_mask_getStop | mcsharp_mask_sendStop;
 	[NonSerialized()]
 	private BitMask mcsharpBitMaskgetStopsendStop = new BitMask();
 

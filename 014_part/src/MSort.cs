@@ -112,7 +112,7 @@ public class MSort: System.Runtime.Serialization.ISerializable {
     }
 
     private void scangetStopsendStop () {
-        if (mcsharpBitMaskgetStopsendStop.match (3)) {
+        if (mcsharpBitMaskgetStopsendStop.match (mcsharp_mask_getStopsendStop)) {
             mcsharpQueuegetStop.wakeup ();
         }
     }

@@ -128,9 +128,9 @@ public class Mergesort: System.Runtime.Serialization.ISerializable {
     }
 
     private void scangetStopsendStop () {
-        // Mask 3 means both a waiting getter and a pending message exist, so one waiter can
+        // Both bits set means a waiting getter and a pending message exist, so one waiter can
         // proceed.
-        if (mcsharpBitMaskgetStopsendStop.match (3)) {
+        if (mcsharpBitMaskgetStopsendStop.match (mcsharp_mask_getStopsendStop)) {
             mcsharpQueuegetStop.wakeup ();
         }
     }
