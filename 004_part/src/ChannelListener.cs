@@ -13,11 +13,11 @@ using System.Threading;
 public class ChannelListener : ISerializable
 {
     public channel Inbox;
-    private const int mcsharp_mask_c = 1;
+    private const int mcsharp_mask_Inbox = 1;
     /// <summary>
     /// Not serialized; after UnPack this field is not set by the shown constructor.
     /// </summary>
-    [NonSerialized]private BitMask mcsharpBitMaskc = new BitMask();
+    [NonSerialized]private BitMask mcsharpBitMaskInbox = new BitMask();
     public ChannelListener()
     {
         mcsharp_initiate();
@@ -39,38 +39,38 @@ public class ChannelListener : ISerializable
         int objID = CommExec.Objects.Count + 1;
         CommExec.Objects.Add(objID, this);
         Monitor.Exit(CommExec.Objects);
-        Inbox = new channel(this, objID, "mcsharpChannelc");
+        Inbox = new channel(this, objID, "mcsharpChannelInbox");
 
     }
-    private void scanc()
+    private void scanInbox()
     {
         // The flag stays set until the queue is emptied, so a second caller skips scanning while
         // one drain is running.
-        if (mcsharpBitMaskc.match(mcsharp_mask_c))
+        if (mcsharpBitMaskInbox.match(mcsharp_mask_Inbox))
         {
             Monitor.Enter(Inbox);
             object[] obj = (object[])Inbox.Dequeue();
             String s = (String)obj[0];
             if (Inbox.Count == 0)
             {
-                mcsharpBitMaskc.clear(mcsharp_mask_c);
+                mcsharpBitMaskInbox.clear(mcsharp_mask_Inbox);
             }
             Monitor.Exit(Inbox);
             // Each message gets its own new thread, so bodies may run concurrently and out of
             // arrival order.
-            McsharpPrivateClassc temp = new McsharpPrivateClassc(this, s);
+            McsharpPrivateClassInbox temp = new McsharpPrivateClassInbox(this, s);
             ThreadStart tstart = new ThreadStart(temp.Run);
             new Thread(tstart).Start();
             // Recurses once per queued message, so a long backlog deepens the stack by one frame
             // each.
-            scanc();
+            scanInbox();
         }
     }
-    private class McsharpPrivateClassc
+    private class McsharpPrivateClassInbox
     {
         private ChannelListener parent;
         private String s;
-        public McsharpPrivateClassc(ChannelListener parent,String s)
+        public McsharpPrivateClassInbox(ChannelListener parent,String s)
         {
             this.parent = parent;
             this.s = s;
@@ -79,10 +79,10 @@ public class ChannelListener : ISerializable
         public void Run()
         {
             ThreadManager.SetThreadAffinityMask();
-            parent.mcsharpcBody(s);
+            parent.mcsharpInboxBody(s);
         }
     }
-    [OneWay()] public void mcsharpChannelc(String s)
+    [OneWay()] public void mcsharpChannelInbox(String s)
     {
 
         object obj = this.Inbox;
@@ -90,12 +90,12 @@ public class ChannelListener : ISerializable
         try
         {
             Inbox.Enqueue(new object[] { s});
-            if (!mcsharpBitMaskc.match(mcsharp_mask_c))
+            if (!mcsharpBitMaskInbox.match(mcsharp_mask_Inbox))
             {
-                mcsharpBitMaskc.set(mcsharp_mask_c);
+                mcsharpBitMaskInbox.set(mcsharp_mask_Inbox);
                 // Runs while this thread still holds the Inbox monitor; Monitor is reentrant, so
-                // scanc's own Enter/Exit on Inbox nests inside it.
-                scanc();
+                // scanInbox's own Enter/Exit on Inbox nests inside it.
+                scanInbox();
             }
         }
         finally
@@ -103,7 +103,7 @@ public class ChannelListener : ISerializable
             Monitor.Exit(obj);
         }
     }
-    private void mcsharpcBody(String s)
+    private void mcsharpInboxBody(String s)
     {
         Console.WriteLine("Object b Channel c received message : " + s);
     }

@@ -57,14 +57,14 @@ class Program : System.Runtime.Serialization.ISerializable {
         Program MCSharp_Program_variable1;
         MCSharp_Program_variable1 = new Program();
 
-        ChannelListener MCSharp_B_variable2;
-        MCSharp_B_variable2 = new ChannelListener();
-        MCSharp_Program_variable1.StartGreetingThread(MCSharp_B_variable2);
+        ChannelListener MCSharp_ChannelListener_variable2;
+        MCSharp_ChannelListener_variable2 = new ChannelListener();
+        MCSharp_Program_variable1.StartGreetingThread(MCSharp_ChannelListener_variable2);
         // FinalizeIt in Main runs only after this returns, so the session stays open until a key
         // is pressed while the worker sends.
         Console.ReadKey();
     }
-    private void mcsharpm_funBody(ChannelListener b)
+    private void mcsharpStartGreetingThreadBody(ChannelListener b)
     {
         System.Collections.Generic.List<object> MCSharp_SendList_variable1 = new System.Collections.Generic.List<object>();
         MCSharp_SendList_variable1.Add("Hello !");
@@ -75,17 +75,17 @@ class Program : System.Runtime.Serialization.ISerializable {
     public void StartGreetingThread(ChannelListener b)
     {
         #region StartGreetingThread_MCSharp wrapper
-        McsharpPrivateClassm_fun mcsharpMethodObject = new McsharpPrivateClassm_fun(this, b);
+        McsharpPrivateClassStartGreetingThread mcsharpMethodObject = new McsharpPrivateClassStartGreetingThread(this, b);
         ThreadStart mcsharpThreadStart = new ThreadStart(mcsharpMethodObject.run);
         Thread mcsharpThread = new Thread(mcsharpThreadStart);
         mcsharpThread.Start();
     }
-    class McsharpPrivateClassm_fun
+    class McsharpPrivateClassStartGreetingThread
     {
         Program parent;
 
         ChannelListener b;
-        public McsharpPrivateClassm_fun(Program parent, ChannelListener b)
+        public McsharpPrivateClassStartGreetingThread(Program parent, ChannelListener b)
         {
             this.parent = parent;
 
@@ -95,7 +95,7 @@ class Program : System.Runtime.Serialization.ISerializable {
         {
             // Set on the worker thread before the body runs.
             MCSharp.ThreadManager.SetThreadAffinityMask();
-            parent.mcsharpm_funBody(b);
+            parent.mcsharpStartGreetingThreadBody(b);
         }
 
     }; 

@@ -8,13 +8,13 @@ public class MessageBridge : System.Runtime.Serialization.ISerializable {
   public channel Messages;
   public handler Responder;
 
-  [NonSerialized] private ThreadQ mcsharpQueueh;
+  [NonSerialized] private ThreadQ mcsharpQueueResponder;
 
-  const int mcsharp_mask_h = 1;
-  const int mcsharp_mask_c = 2;
-  const int mcsharp_mask_hc = 3;
+  const int mcsharp_mask_Responder = 1;
+  const int mcsharp_mask_Messages = 2;
+  const int mcsharp_mask_ResponderMessages = 3;
 
-  [NonSerialized] private BitMask mcsharpBitMaskhc = new BitMask();
+  [NonSerialized] private BitMask mcsharpBitMaskResponderMessages = new BitMask();
 
   public MessageBridge()   { mcsharp_initiate(); }
   public MessageBridge(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) {
@@ -28,58 +28,58 @@ public class MessageBridge : System.Runtime.Serialization.ISerializable {
   public void mcsharp_initiate()  {
     Monitor.Enter(CommExec.Objects);
     // Read and add under one lock so two bridges never get the same id.
-    var mcsharpLClock = CommExec.Objects.Count + 1;
-    CommExec.Objects.Add(mcsharpLClock, this);
+    var mcsharpId = CommExec.Objects.Count + 1;
+    CommExec.Objects.Add(mcsharpId, this);
     Monitor.Exit(CommExec.Objects);
-    Messages      = new channel(this, mcsharpLClock, "mcsharpChannelc");
-    mcsharpQueueh = new ThreadQ();
-    Responder     = new handler(this, mcsharpLClock, "mcsharpHandlerh");
+    Messages      = new channel(this, mcsharpId, "mcsharpChannelMessages");
+    mcsharpQueueResponder = new ThreadQ();
+    Responder     = new handler(this, mcsharpId, "mcsharpHandlerResponder");
   }
 
-  void scanhc () {
+  void scanResponderMessages () {
     // Wake a queued caller only when waiters (bit 1) and messages (bit 2) both exist.
-    if (mcsharpBitMaskhc.match(mcsharp_mask_hc)) { mcsharpQueueh.wakeup(); }
+    if (mcsharpBitMaskResponderMessages.match(mcsharp_mask_ResponderMessages)) { mcsharpQueueResponder.wakeup(); }
   }
 
   [OneWay]
-  public void mcsharpChannelc(string s)
+  public void mcsharpChannelMessages(string s)
   {
-    lock (mcsharpQueueh)
+    lock (mcsharpQueueResponder)
     {
       Messages.Enqueue(
         new object[] {
           s,
         });
       // Only a message into an empty queue sets bit 2 and scans.
-      if (! mcsharpBitMaskhc.match(mcsharp_mask_c)) {
-        mcsharpBitMaskhc.set(mcsharp_mask_c);
-        scanhc();
+      if (! mcsharpBitMaskResponderMessages.match(mcsharp_mask_Messages)) {
+        mcsharpBitMaskResponderMessages.set(mcsharp_mask_Messages);
+        scanResponderMessages();
       }
     } // unlock
   }
 
-  public string mcsharpHandlerh()
+  public string mcsharpHandlerResponder()
   {
-    Monitor.Enter(mcsharpQueueh); // lock
+    Monitor.Enter(mcsharpQueueResponder); // lock
     // A caller waits at once only if bit 1 shows others already queued, keeping arrival order.
-    bool mcsharpWait = mcsharpBitMaskhc.match(mcsharp_mask_h);
+    bool mcsharpWait = mcsharpBitMaskResponderMessages.match(mcsharp_mask_Responder);
     while (true) {
       if (mcsharpWait) {
-        mcsharpQueueh.yield(mcsharpQueueh);
-        if (mcsharpQueueh.empty) {
+        mcsharpQueueResponder.yield(mcsharpQueueResponder);
+        if (mcsharpQueueResponder.empty) {
           // No waiters remain, so bit 1 is dropped.
-          mcsharpBitMaskhc.clear(mcsharp_mask_h);
+          mcsharpBitMaskResponderMessages.clear(mcsharp_mask_Responder);
         }
       }
-      if (mcsharpBitMaskhc.match(mcsharp_mask_c)) { break; }
-      mcsharpBitMaskhc.set(mcsharp_mask_h);
+      if (mcsharpBitMaskResponderMessages.match(mcsharp_mask_Messages)) { break; }
+      mcsharpBitMaskResponderMessages.set(mcsharp_mask_Responder);
       mcsharpWait = true;
     }
     var mcsharpResult = (string)((object[]) Messages.Dequeue())[0];
     // Bit 2 stays set while messages remain, so later callers take them without waiting.
-    if (Messages.Count == 0) { mcsharpBitMaskhc.clear(mcsharp_mask_c); }
-    scanhc();
-    Monitor.Exit(mcsharpQueueh); // unlock
-    return mcsharpResult + " and from B !";  // end of mcsharpHandlerh
+    if (Messages.Count == 0) { mcsharpBitMaskResponderMessages.clear(mcsharp_mask_Messages); }
+    scanResponderMessages();
+    Monitor.Exit(mcsharpQueueResponder); // unlock
+    return mcsharpResult + " and from B !";  // end of mcsharpHandlerResponder
   }
 }

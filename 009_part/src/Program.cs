@@ -29,8 +29,8 @@ class Program : ISerializable
         System.Threading.Monitor.Enter(MCSharp.CommExec.Objects);
         // Key is count plus one, read and added under the lock; with two entries present this
         // object gets key 3.
-        int hashCode = MCSharp.CommExec.Objects.Count +1;
-        MCSharp.CommExec.Objects.Add(hashCode, this);
+        int mcsharpId = MCSharp.CommExec.Objects.Count +1;
+        MCSharp.CommExec.Objects.Add(mcsharpId, this);
         System.Threading.Monitor.Exit(MCSharp.CommExec.Objects);
     }
 
@@ -55,7 +55,7 @@ class Program : ISerializable
     Console.ReadKey();
   }
 
-  private void mcsharpm_funBody
+  private void mcsharpStartAsyncBody
   (MessageBridge b)
   {//[async]
     string message = (string)b.Responder.Get() ;
@@ -66,16 +66,16 @@ class Program : ISerializable
   {//[async]
     // ThreadStart takes no arguments, so the helper object carries this instance and the bridge to
     // the new thread.
-    ThreadStart mcsharpThreadStart = new ThreadStart(new McsharpPrivateClassm_fun(this, b).run);
+    ThreadStart mcsharpThreadStart = new ThreadStart(new McsharpPrivateClassStartAsync(this, b).run);
     Thread mcsharpThread = new Thread(mcsharpThreadStart);
     mcsharpThread.Start();
   }
 
-  private class McsharpPrivateClassm_fun
+  private class McsharpPrivateClassStartAsync
   {
     private Program parent;
     private MessageBridge b;
-    public McsharpPrivateClassm_fun(Program parent, MessageBridge b)
+    public McsharpPrivateClassStartAsync(Program parent, MessageBridge b)
     {
         this.parent = parent;
         this.b = b;
@@ -84,7 +84,7 @@ class Program : ISerializable
     public void run()
     {
       ThreadManager.SetThreadAffinityMask();
-      parent.mcsharpm_funBody( b );
+      parent.mcsharpStartAsyncBody( b );
     }
   }
 }

@@ -38,9 +38,9 @@ using MCSharp;
   public handler Get; 
   [NonSerialized] private ThreadQ mcsharpQueueGet;
   private const int mcsharp_mask_Get = 1;
-  private const int mcsharp_mask_c = 2;
-  private const int mcsharp_mask_Getc = 3;
-  [NonSerialized] private BitMask mcsharpBitMaskGetc = default(BitMask);
+  private const int mcsharp_mask_ResultChannel = 2;
+  private const int mcsharp_mask_GetResultChannel = 3;
+  [NonSerialized] private BitMask mcsharpBitMaskGetResultChannel = default(BitMask);
 
   public LMain() {
     mcsharp_initiate();
@@ -59,7 +59,7 @@ using MCSharp;
     int id = CommExec.Objects.Count + 1;
     CommExec.Objects.Add(id, this);
     System.Threading.Monitor.Exit(CommExec.Objects);
-    ResultChannel = new channel(this, id, "mcsharpChannelc");
+    ResultChannel = new channel(this, id, "mcsharpChannelResultChannel");
     mcsharpQueueGet = new ThreadQ();
     Get = new handler(this, id, "mcsharpHandlerGet");
   }
@@ -143,50 +143,50 @@ using MCSharp;
       new System.Threading.Thread(b).Start();
    }
 
-  private void scanGetc() {
+  private void scanGetResultChannel() {
       // Wakes a waiting Get only when both bits are set, i.e. a caller is waiting and a message is
       // queued.
-      if (mcsharpBitMaskGetc.match(mcsharp_mask_Getc)) {
+      if (mcsharpBitMaskGetResultChannel.match(mcsharp_mask_GetResultChannel)) {
           mcsharpQueueGet.wakeup();
       }
   }
 
- [System.Runtime.Remoting.Messaging.OneWay]public void mcsharpChannelc(int[]  r) {
+ [System.Runtime.Remoting.Messaging.OneWay]public void mcsharpChannelResultChannel(int[]  r) {
       lock (mcsharpQueueGet) {
          ResultChannel.Enqueue(new object[]{r});
-         // Only the empty-to-nonempty transition needs a rescan; a later send finds bit c already
-         // set.
-         if (!mcsharpBitMaskGetc.match(mcsharp_mask_c)) {
-            mcsharpBitMaskGetc.set(mcsharp_mask_c);
-            scanGetc();
+         // Only the empty-to-nonempty transition needs a rescan; a later send finds the
+         // ResultChannel bit already set.
+         if (!mcsharpBitMaskGetResultChannel.match(mcsharp_mask_ResultChannel)) {
+            mcsharpBitMaskGetResultChannel.set(mcsharp_mask_ResultChannel);
+            scanGetResultChannel();
          }
       }
   }
 
   public int[] mcsharpHandlerGet() {
       System.Threading.Monitor.Enter(mcsharpQueueGet);
-      bool mustWait = mcsharpBitMaskGetc.match(mcsharp_mask_Get);
+      bool mustWait = mcsharpBitMaskGetResultChannel.match(mcsharp_mask_Get);
       while (true) {
          if (mustWait) {
             mcsharpQueueGet.yield(mcsharpQueueGet);
             if (mcsharpQueueGet.empty) {
-               mcsharpBitMaskGetc.clear(mcsharp_mask_Get);
+               mcsharpBitMaskGetResultChannel.clear(mcsharp_mask_Get);
             }
          }
-         // Bit c means at least one message is queued; it is cleared only when the queue drains,
-         // so it stays in step with ResultChannel.Count.
-         if (mcsharpBitMaskGetc.match(mcsharp_mask_c)) {
+         // The ResultChannel bit means at least one message is queued; it is cleared only when
+         // the queue drains, so it stays in step with ResultChannel.Count.
+         if (mcsharpBitMaskGetResultChannel.match(mcsharp_mask_ResultChannel)) {
             object[] a = (object[])ResultChannel.Dequeue();
             int[] result = (int[])a[0];
             if (ResultChannel.Count == 0) {
-               mcsharpBitMaskGetc.clear(mcsharp_mask_c);
+               mcsharpBitMaskGetResultChannel.clear(mcsharp_mask_ResultChannel);
             }
-            scanGetc();
+            scanGetResultChannel();
             System.Threading.Monitor.Exit(mcsharpQueueGet);
             return result;
          }
          // No message yet: mark a waiting Get and loop to yield until a send wakes this thread.
-         mcsharpBitMaskGetc.set(mcsharp_mask_Get);
+         mcsharpBitMaskGetResultChannel.set(mcsharp_mask_Get);
          mustWait = true;
       }
   }
