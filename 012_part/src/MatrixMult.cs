@@ -228,9 +228,9 @@ public class MatrixMult : ISerializable
 
 	public void multiply(int myNum, double[] A, double[] B, double[] C, int HA, int WA, int WB, channel sendStop)
 	{
-		MatrixMult.McsharpPrivateClassmultiply mcsharpTmpDelegate = new McsharpPrivateClassmultiply(this, myNum, A, B, C, HA, WA, WB, sendStop);
-		ThreadStart MulticastDelegate = new ThreadStart(mcsharpTmpDelegate.run);
-		Thread t = new Thread(MulticastDelegate);
+		MatrixMult.McsharpPrivateClassmultiply mcsharpMethodObject = new McsharpPrivateClassmultiply(this, myNum, A, B, C, HA, WA, WB, sendStop);
+		ThreadStart threadStart = new ThreadStart(mcsharpMethodObject.run);
+		Thread t = new Thread(threadStart);
 		t.Start();
 	}
 	private class McsharpPrivateClassmultiply

@@ -235,8 +235,8 @@ public class RoomAssignment:ISerializable
 
 			if(mcsharpBitMaskgetStopsendStop.match(mcsharp_mask_sendStop))
 			{
-				object [] objectafg5n = (object []) sendStop.Dequeue();
-				int n = (int)objectafg5n[0];
+				object [] message = (object []) sendStop.Dequeue();
+				int n = (int)message[0];
 				// The pending bit stays set while messages remain, so later Get calls return at
 				// once without blocking.
 				if(sendStop.Count == 0) mcsharpBitMaskgetStopsendStop.clear(mcsharp_mask_sendStop);

@@ -27,17 +27,17 @@ public class Communicator : ISerializable {
   }
 
   public void mcsharp_initiate() {
-    int sync_c;
+    int id;
     lock(CommExec.Objects) {
 	// Ids are Count+1 under the lock so each registered object gets the next key. Ids stay
 	// distinct only while entries are never removed.
-	sync_c = CommExec.Objects.Count + 1;
-	CommExec.Objects.Add(sync_c, this);
+	id = CommExec.Objects.Count + 1;
+	CommExec.Objects.Add(id, this);
     }
     
-    Send = new channel(this, sync_c, "mcsharpChannelSend");
+    Send = new channel(this, id, "mcsharpChannelSend");
     mcsharpQueueReceive = new ThreadQ();
-    Receive = new handler(this, sync_c, "mcsharpHandlerReceive");
+    Receive = new handler(this, id, "mcsharpHandlerReceive");
   }
   [NonSerialized] private ThreadQ mcsharpQueueReceive;
   

@@ -20,15 +20,15 @@ public class SearchTrees : ISerializable {
   }
 
   public void mcsharp_initiate() {
-    int sync_c;
+    int id;
     lock(CommExec.Objects) {
-	sync_c = CommExec.Objects.Count + 1;
-	CommExec.Objects.Add(sync_c, this);
+	id = CommExec.Objects.Count + 1;
+	CommExec.Objects.Add(id, this);
     }
     
-    sendStop = new channel(this, sync_c, "mcsharpChannelsendStop");
+    sendStop = new channel(this, id, "mcsharpChannelsendStop");
     mcsharpQueuegetStop = new ThreadQ();
-    getStop = new handler(this, sync_c, "mcsharpHandlergetStop");
+    getStop = new handler(this, id, "mcsharpHandlergetStop");
   }
   public static void Main(string[] args) {
     if (! Session.Init(args)) {

@@ -6,7 +6,7 @@ using MCSharp;
 
 [System.Serializable]
 public class Sudoku6x6 : System.Runtime.Serialization.ISerializable {
-	private void mcsharpSolverBody(int myNumber, int from_, int to, char[] data, channel sendStop) {
+	private void mcsharpSolverBody(int myNumber, int from_, int to, char[] data, channel sendResult) {
 	int offset;
 	int[,] board = new int[6,6];
 	// Sudoku stops counting at 2, so Math.Min(...,3) keeps the index inside this table: 0 is NO, 1
@@ -22,10 +22,10 @@ public class Sudoku6x6 : System.Runtime.Serialization.ISerializable {
 									    board, 0, 0
 									    ), 3)] + "\n"));
 	}
-	sendStop.Send(new object[] { sb, myNumber });
+	sendResult.Send(new object[] { sb, myNumber });
 }
-	public void Solver(int myNumber, int from_, int to, char[] data, channel sendStop){
-        (new System.Threading.Thread((new McsharpPrivateClassSolver(this, myNumber, from_, to, data, sendStop).run))).Start();
+	public void Solver(int myNumber, int from_, int to, char[] data, channel sendResult){
+        (new System.Threading.Thread((new McsharpPrivateClassSolver(this, myNumber, from_, to, data, sendResult).run))).Start();
     }
     
     private class McsharpPrivateClassSolver {
@@ -34,11 +34,11 @@ public class Sudoku6x6 : System.Runtime.Serialization.ISerializable {
         int from_;
         int to;
         char[] data;
-        channel sendStop;
-        public McsharpPrivateClassSolver(Sudoku6x6 parent, int myNumber, int from_, int to, char[] data, channel sendStop){ this.parent = parent; this.myNumber = myNumber; this.from_ = from_; this.to = to; this.data = data; this.sendStop = sendStop; }
+        channel sendResult;
+        public McsharpPrivateClassSolver(Sudoku6x6 parent, int myNumber, int from_, int to, char[] data, channel sendResult){ this.parent = parent; this.myNumber = myNumber; this.from_ = from_; this.to = to; this.data = data; this.sendResult = sendResult; }
         public void run(){
 	    MCSharp.ThreadManager.SetThreadAffinityMask();
-            parent.mcsharpSolverBody(myNumber, from_, to, data, sendStop);
+            parent.mcsharpSolverBody(myNumber, from_, to, data, sendResult);
         }
     }
 
@@ -156,14 +156,14 @@ public class Sudoku6x6 : System.Runtime.Serialization.ISerializable {
     }
     public void mcsharp_initiate() {
 
-        int il;
+        int id;
         lock (MCSharp.CommExec.Objects) {
-            il = MCSharp.CommExec.Objects.Count + 1;
-            MCSharp.CommExec.Objects.Add(il, this);
+            id = MCSharp.CommExec.Objects.Count + 1;
+            MCSharp.CommExec.Objects.Add(id, this);
         }
-        sendResult = new channel(this, il, "mcsharpChannelsendResult");
+        sendResult = new channel(this, id, "mcsharpChannelsendResult");
         mcsharpQueuegetResult = new ThreadQ();
-        getResult = new handler(this, il, "mcsharpHandlergetResult");
+        getResult = new handler(this, id, "mcsharpHandlergetResult");
     }
 	
     public static void Main(String[] args) {
