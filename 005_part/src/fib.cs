@@ -166,7 +166,7 @@ public class Fib : ISerializable {
 		
 	    // Blocks until both children have replied, so every level above a leaf holds one waiting
 	    // thread until its subtree finishes.
-	    c.Send(new object[] {(long) Get2.Get(new object[0])});
+	    c.Send(new object[] {Get2.Get(new object[0])});
 	  }
   }
 

@@ -67,7 +67,7 @@ public class MatrixMultiplierParallel : ISerializable
             // just queue behind it.
             if (!mcsharpBitMaskgetStopsendStop.match(mcsharp_mask_sendStop))
             {
-                mcsharpBitMaskgetStopsendStop.@set(mcsharp_mask_sendStop);
+                mcsharpBitMaskgetStopsendStop.set(mcsharp_mask_sendStop);
                 scangetStopsendStop();
             }
         }
@@ -84,7 +84,7 @@ public class MatrixMultiplierParallel : ISerializable
             {
                 if (waiting)
                 {
-                    mcsharpQueuegetStop.@yield(mcsharpQueuegetStop);
+                    mcsharpQueuegetStop.yield(mcsharpQueuegetStop);
                     if (mcsharpQueuegetStop.empty)
                     {
                         mcsharpBitMaskgetStopsendStop.clear(mcsharp_mask_getStop);
@@ -105,7 +105,7 @@ public class MatrixMultiplierParallel : ISerializable
                     scangetStopsendStop();
                     return x;
                 }
-                mcsharpBitMaskgetStopsendStop.@set(mcsharp_mask_getStop);
+                mcsharpBitMaskgetStopsendStop.set(mcsharp_mask_getStop);
                 waiting = true;
             }
         }

@@ -86,7 +86,7 @@ public class Mergesort: System.Runtime.Serialization.ISerializable {
         t_start = DateTime.Now;
         
         Mergesort  m;        
-        m = (Mergesort )(new Mergesort());
+        m = new Mergesort();
         // The root task starts at level 1 with myNumber 1, so the finished result always lands
         // back in row 0 of data.
         new  MSort().sort(1, 0, 0, n_data, data, P, m.sendStop);

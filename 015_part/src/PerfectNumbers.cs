@@ -31,8 +31,7 @@ public class PerfectNumbers : System.Runtime.Serialization.ISerializable
     	{
     		Monitor.Enter(MCSharp.CommExec.Objects);
     		// The new id is count + 1, taken under the lock so two objects do not get the same id.
-    		int objectId = MCSharp.CommExec.Objects.Count;
-    		objectId += 1;
+    		int objectId = MCSharp.CommExec.Objects.Count + 1;
     		
     		MCSharp.CommExec.Objects.Add(objectId,this);
     		

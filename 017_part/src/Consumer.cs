@@ -110,7 +110,7 @@ class Consumer : System.Runtime.Serialization.ISerializable
         {
             // Each Get blocks until a value sent on data is available, so this loop finishes only
             // after ten sends.
-            Console.WriteLine(i + "  "  + (double) GetData.Get());
+            Console.WriteLine(i + "  "  + GetData.Get());
         }
         // Signals only after all ten values have been printed.
         isDone.Send();

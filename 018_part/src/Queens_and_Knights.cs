@@ -101,7 +101,7 @@ public class Queens_and_Knights : ISerializable
         int MASK = (1 << N) - 1;
 
         //determine search depth
-        double r = (double)(N + 0.5 - 0.5 * Math.Sqrt(4 * (double)N + 9));
+        double r = N + 0.5 - 0.5 * Math.Sqrt(4 * (double)N + 9);
         // M is the largest integer not above N + 0.5 - 0.5*sqrt(4N + 9); for N = 8 that is 8.5 -
         // 0.5*sqrt(41) ≈ 5.30, so the search starts at 5 queens and counts down until some depth
         // yields a layout.
@@ -460,9 +460,9 @@ public class Queens_and_Knights : ISerializable
         // Initial buffer capacity is split among the P workers; it is a size hint only and grows
         // as needed.
         if (N <= 10)
-            sb = new StringBuilder((int)(20 * 1000 / P));
+            sb = new StringBuilder(20 * 1000 / P);
         else
-            sb = new StringBuilder((int)(64 * 1000 * 1000 / P));
+            sb = new StringBuilder(64 * 1000 * 1000 / P);
 
         //M queens and M knights expected
         for (M = (int)startIteration.Get(); M > 0; M = (int)startIteration.Get())
@@ -703,7 +703,7 @@ public class Queens_and_Knights : ISerializable
             {
                 // vector entries are single bits, so the base-2 logarithm gives the queen's
                 // column, e.g. 8 gives column 3.
-                int colum = (int)Math.Round(Math.Log((double)vector[i], 2));
+                int colum = (int)Math.Round(Math.Log(vector[i], 2));
 
                 // 1000 marks a queen; every square the queen attacks is raised by one, so any
                 // positive value below 1000 is attacked.

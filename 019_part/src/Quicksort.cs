@@ -143,7 +143,7 @@ public class Quicksort : ISerializable
 	// scans.
 	if (!stopMask.match(MaskSendStop))
 	  {
-	    stopMask.@set(MaskSendStop);
+	    stopMask.set(MaskSendStop);
 	    ScanStop();
 	  }
       }
@@ -161,7 +161,7 @@ public class Quicksort : ISerializable
       {
 	if (waiting)
 	  {
-	    getStopQueue.@yield(getStopQueue);
+	    getStopQueue.yield(getStopQueue);
 	    // After waking, MaskGetStop is cleared only if no other getStop caller is left waiting.
 	    if (getStopQueue.empty)
 	      stopMask.clear(MaskGetStop);
@@ -181,7 +181,7 @@ public class Quicksort : ISerializable
 
 	// No message yet: mark a waiter and loop to yield, which releases the monitor until ScanStop
 	// wakes it.
-	stopMask.@set(MaskGetStop);
+	stopMask.set(MaskGetStop);
 	waiting = true;
       }
   }
@@ -365,7 +365,7 @@ public class QSort : ISerializable
 	sendStop.Enqueue(new object[0]);
 	if (!stopMask.match(MaskSendStop))
 	  {
-	    stopMask.@set(MaskSendStop);
+	    stopMask.set(MaskSendStop);
 	    ScanStop();
 	  }
       }
@@ -383,7 +383,7 @@ public class QSort : ISerializable
       {
 	if (waiting)
 	  {
-	    getStopQueue.@yield(getStopQueue);
+	    getStopQueue.yield(getStopQueue);
 	    if (getStopQueue.empty)
 	      stopMask.clear(MaskGetStop);
 	  }
@@ -398,7 +398,7 @@ public class QSort : ISerializable
 	    return;
 	  }
 
-	stopMask.@set(MaskGetStop);
+	stopMask.set(MaskGetStop);
 	waiting = true;
       }
   }

@@ -382,7 +382,7 @@ public class RoomAssignment:ISerializable
 			else distance += disharmonies[i,k] - disharmonies[j,k];
 		}
 		//Normalize the disharmony
-		float disharmony = (float)(distance)/200.0f;
+		float disharmony = distance/200.0f;
 		return disharmony;
 	}
 

@@ -64,7 +64,7 @@ namespace Sieve_tbb
                 {
                     if (waiting)
                     {
-                        mcsharpQueueGet.@yield(mcsharpQueueGet);
+                        mcsharpQueueGet.yield(mcsharpQueueGet);
                         // The Get bit is cleared only when no other caller is queued, so later
                         // messages still find a waiter.
                         if (mcsharpQueueGet.empty)
@@ -81,7 +81,7 @@ namespace Sieve_tbb
                         scanGetsendResult();
                         break;
                     }
-                    mcsharpBitMaskGetsendResult.@set(mcsharp_mask_Get);
+                    mcsharpBitMaskGetsendResult.set(mcsharp_mask_Get);
                     waiting = true;
                 }
             }
@@ -200,7 +200,7 @@ namespace Sieve_tbb
                 mcsharp_initiate();
                 // M is the square root of n rounded up to even. For example, n=100 gives m=10, so
                 // five slots represent the odd numbers 1,3,5,7,9.
-                m = (int)Math.Sqrt ((double)n);
+                m = (int)Math.Sqrt (n);
                 m += m & 1; // up to even
                 
                 // Slot i stands for the odd number 2*i+1, so only odd numbers are stored.
@@ -378,7 +378,7 @@ namespace Sieve_tbb
                 // Verbose printing is turned on only when there are exactly three arguments and
                 // the third is "verb".
                 if (args.Length==3) 
-                    PrintPrimes = args [2]=="verb" ? true : false;
+                    PrintPrimes = args [2]=="verb";
             }
             else
             {
@@ -420,7 +420,7 @@ namespace Sieve_tbb
                 // non-empty. Later messages rely on the bit already being set.
                 if (!mcsharpBitMaskGetsendResult.match(mcsharp_mask_sendResult))
                 {
-                    mcsharpBitMaskGetsendResult.@set(mcsharp_mask_sendResult);
+                    mcsharpBitMaskGetsendResult.set(mcsharp_mask_sendResult);
                     scanGetsendResult();
                 }
             }

@@ -18,7 +18,7 @@ public class Sudoku6x6 : System.Runtime.Serialization.ISerializable {
 		// 74.
 		offset = i * 37;
 		fillBoard(ref board, data, offset);
-		sb.Append(("Puzzle # " + ((int)(i + 1)) + ":" + result[Math.Min(Sudoku(
+		sb.Append(("Puzzle # " + (i + 1) + ":" + result[Math.Min(Sudoku(
 									    board, 0, 0
 									    ), 3)] + "\n"));
 	}

@@ -98,7 +98,7 @@ public class SumBinTree : ISerializable {
     BinTree btree = new BinTree(depth);
     root.Sum(btree, root.c);
     // Blocks until the root's Sum thread sends the total on c.
-    Console.WriteLine("Sum = " + (int)root.Get.Get(new object[0]));
+    Console.WriteLine("Sum = " + root.Get.Get(new object[0]));
   }
 
   private void scanGetc() {
