@@ -87,7 +87,7 @@ public class Mergesort: System.Runtime.Serialization.ISerializable {
         
         Mergesort  m;        
         m = new Mergesort();
-        // The root task starts at level 1 with myNumber 1, so the finished result always lands
+        // The root task starts at level 0 with myNumber 1, so the finished result always lands
         // back in row 0 of data.
         new  MSort().sort(1, 0, 0, n_data, data, P, m.sendStop);
         // Blocks until the root sort task sends on sendStop, so the timing and output below see
